@@ -47,6 +47,42 @@ internal static class Program
             : ((System.Collections.IEnumerable)value).Cast<object>().ToArray();
     }
 
+    /// <summary>
+    /// Holds the WPF code of --normalize-image on its own, so Helper runs where WPF is missing.
+    /// Returns the PNG bytes, or null for an empty or oversized image.
+    /// </summary>
+    private static byte[] NormalizeImage(MemoryStream output)
+    {
+        // CopyTo leaves the position at the end, so it is rewound before decoding.
+        // Only the first frame is used.
+        output.Position = 0;
+        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(
+            output,
+            System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
+            System.Windows.Media.Imaging.BitmapCacheOption.None).Frames[0];
+        var maxSide = Math.Max(frame.PixelWidth, frame.PixelHeight);
+        // Rejects empty images and those over 64,000,000 pixels. The product is taken
+        // as long so it cannot overflow int, so 8001 x 8000 = 64,008,000 fails.
+        if (maxSide <= 0 || (long)frame.PixelWidth * frame.PixelHeight > 64000000L) return null;
+        System.Windows.Media.Imaging.BitmapSource source = frame;
+        // Scales uniformly so the longer side becomes 1920, so 3840 x 2160 gives scale
+        // 0.5 and 1920 x 1080. Smaller images are only re-encoded as PNG.
+        if (maxSide > 1920)
+        {
+            var scale = 1920.0 / maxSide;
+            source = new System.Windows.Media.Imaging.TransformedBitmap(
+                frame,
+                new System.Windows.Media.ScaleTransform(scale, scale));
+        }
+        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(source));
+        using (var normalized = new MemoryStream())
+        {
+            encoder.Save(normalized);
+            return normalized.ToArray();
+        }
+    }
+
     private static int Helper(string flag)
     {
         // Any failure in decoding, deserializing, the dialog or data protection returns exit code
@@ -61,34 +97,8 @@ internal static class Program
                 byte[] result;
                 if (flag == "--normalize-image")
                 {
-                    // CopyTo leaves the position at the end, so it is rewound before decoding.
-                    // Only the first frame is used.
-                    output.Position = 0;
-                    var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(
-                        output,
-                        System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
-                        System.Windows.Media.Imaging.BitmapCacheOption.None).Frames[0];
-                    var maxSide = Math.Max(frame.PixelWidth, frame.PixelHeight);
-                    // Rejects empty images and those over 64,000,000 pixels. The product is taken
-                    // as long so it cannot overflow int, so 8001 x 8000 = 64,008,000 fails.
-                    if (maxSide <= 0 || (long)frame.PixelWidth * frame.PixelHeight > 64000000L) return 1;
-                    System.Windows.Media.Imaging.BitmapSource source = frame;
-                    // Scales uniformly so the longer side becomes 1920, so 3840 x 2160 gives scale
-                    // 0.5 and 1920 x 1080. Smaller images are only re-encoded as PNG.
-                    if (maxSide > 1920)
-                    {
-                        var scale = 1920.0 / maxSide;
-                        source = new System.Windows.Media.Imaging.TransformedBitmap(
-                            frame,
-                            new System.Windows.Media.ScaleTransform(scale, scale));
-                    }
-                    var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-                    encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(source));
-                    using (var normalized = new MemoryStream())
-                    {
-                        encoder.Save(normalized);
-                        result = normalized.ToArray();
-                    }
+                    result = NormalizeImage(output);
+                    if (result == null) return 1;
                 }
                 else if (flag == "--confirm-close")
                 {

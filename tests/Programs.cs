@@ -1,0 +1,43 @@
+/*
+ * Starts the built programs with mono, the way their users start them, and collects what they
+ * print and their exit codes.
+ */
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Threading.Tasks;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+internal static class Programs {
+    /// <summary>Output folder of a program project built in the same configuration as the tests.</summary>
+    public static string Folder(string part) {
+        DirectoryInfo output = new DirectoryInfo(AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/'));
+        return Path.Combine(output.Parent.Parent.Parent.Parent.FullName, part, "bin", output.Parent.Name, output.Name);
+    }
+    public static string ConPtyHost { get { return Path.Combine(Folder("001_part"), "ConPtyHost.exe"); } }
+    public static string Window { get { return Path.Combine(Folder("002_part"), "WolfAppRestoreLite.exe"); } }
+
+    public static Process Start(string exe, string arguments, string directory = null) {
+        ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) {
+            UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
+            WorkingDirectory = directory ?? Path.GetDirectoryName(exe)
+        };
+        return Process.Start(info);
+    }
+
+    /// <summary>Runs to the end with the given stdin; returns the exit code and the stdout bytes.</summary>
+    public static int Run(string exe, string arguments, byte[] input, out byte[] output) {
+        using (Process process = Start(exe, arguments)) {
+            MemoryStream buffer = new MemoryStream();
+            Task copy = process.StandardOutput.BaseStream.CopyToAsync(buffer);
+            process.StandardInput.BaseStream.Write(input, 0, input.Length);
+            process.StandardInput.Close();
+            Assert.True(process.WaitForExit(60000), "program did not end");
+            copy.Wait();
+            output = buffer.ToArray();
+            return process.ExitCode;
+        }
+    }
+}
