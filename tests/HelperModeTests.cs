@@ -22,21 +22,12 @@ public class HelperModeTests {
         using (Process process = Programs.Start(Programs.Window, "--confirm-close")) {
             process.StandardInput.Write("{\"title\":\"T\",\"message\":\"M\",\"detail\":\"D\"}");
             process.StandardInput.Close();
-            Xdotool("search --sync --name ^T$");
+            Programs.Command("xdotool", "search --sync --name ^T$");
             Thread.Sleep(1000);
-            Xdotool("key " + keys);
+            Programs.Command("xdotool", "key " + keys);
             Assert.Equal(expected, process.StandardOutput.ReadToEnd());
             Assert.True(process.WaitForExit(10000));
             Assert.Equal(0, process.ExitCode);
-        }
-    }
-
-    internal static string Xdotool(string arguments) {
-        ProcessStartInfo info = new ProcessStartInfo("xdotool", arguments) { UseShellExecute = false, RedirectStandardOutput = true };
-        using (Process process = Process.Start(info)) {
-            string output = process.StandardOutput.ReadToEnd();
-            process.WaitForExit();
-            return output;
         }
     }
 }

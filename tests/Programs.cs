@@ -19,17 +19,19 @@ internal static class Programs {
     public static string ConPtyHost { get { return Path.Combine(Folder("001_part"), "ConPtyHost.exe"); } }
     public static string Window { get { return Path.Combine(Folder("002_part"), "WolfAppRestoreLite.exe"); } }
 
-    public static Process Start(string exe, string arguments, string directory = null) {
+    /// <summary>Starts a program in its own folder; each pair of settings is a variable and its value.</summary>
+    public static Process Start(string exe, string arguments, params string[] settings) {
         ProcessStartInfo info = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true,
-            WorkingDirectory = directory ?? Path.GetDirectoryName(exe)
+            WorkingDirectory = Path.GetDirectoryName(exe)
         };
+        for (int index = 0; index < settings.Length; index += 2) info.EnvironmentVariables[settings[index]] = settings[index + 1];
         return Process.Start(info);
     }
 
     /// <summary>Runs to the end with the given stdin; returns the exit code and the stdout bytes.</summary>
-    public static int Run(string exe, string arguments, byte[] input, out byte[] output) {
-        using (Process process = Start(exe, arguments)) {
+    public static int Run(string exe, string arguments, byte[] input, out byte[] output, params string[] settings) {
+        using (Process process = Start(exe, arguments, settings)) {
             MemoryStream buffer = new MemoryStream();
             Task copy = process.StandardOutput.BaseStream.CopyToAsync(buffer);
             process.StandardInput.BaseStream.Write(input, 0, input.Length);
@@ -38,6 +40,15 @@ internal static class Programs {
             copy.Wait();
             output = buffer.ToArray();
             return process.ExitCode;
+        }
+    }
+
+    /// <summary>Runs a helper command to its end and returns what it printed.</summary>
+    public static string Command(string file, string arguments) {
+        using (Process process = Process.Start(new ProcessStartInfo(file, arguments) { UseShellExecute = false, RedirectStandardOutput = true })) {
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+            return output;
         }
     }
 }
