@@ -18,6 +18,8 @@ internal sealed class AppWindow : IDisposable {
     static readonly JavaScriptSerializer Json = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
     public readonly string Data = Path.Combine(Path.GetTempPath(), "wolf-" + Guid.NewGuid().ToString("N"));
     public readonly Process Process;
+    /// <summary>Process id of the app that the window started.</summary>
+    readonly string app;
     readonly ClientWebSocket socket = new ClientWebSocket();
     int nextId;
 
@@ -35,6 +37,8 @@ internal sealed class AppWindow : IDisposable {
                 .FirstOrDefault(target => (string)target["type"] == "page" && ((string)target["url"]).StartsWith("http://127.0.0.1:"));
             if (page != null) socket.ConnectAsync(new Uri((string)page["webSocketDebuggerUrl"]), CancellationToken.None).Wait();
         }
+        app = Programs.Command("pgrep", "-P " + Process.Id + " -f app/main.cjs").Trim();
+        Assert.NotEqual("", app);
     }
 
     /// <summary>One DevTools command on the page; events on the way are skipped.</summary>
@@ -69,7 +73,7 @@ internal sealed class AppWindow : IDisposable {
 
     /// <summary>Processes of this window's browser and app that are still running.</summary>
     public string Leftovers() {
-        return Programs.Command("pgrep", "-af \"" + Data + "|" + Path.Combine(Programs.Folder("002_part"), "app", "main.cjs") + "\"").Trim();
+        return (Programs.Command("pgrep", "-af \"" + Data + "\"") + Programs.Command("ps", "-o args= -p " + app)).Trim();
     }
 
     public bool Ended(int milliseconds) { return Process.WaitForExit(milliseconds); }
@@ -79,5 +83,7 @@ internal sealed class AppWindow : IDisposable {
         if (!Process.HasExited) Process.Kill();
         Process.WaitForExit();
         Programs.Command("pkill", "-KILL -f \"" + Data + "\"");
+        Thread.Sleep(500);
+        Directory.Delete(Data, true);
     }
 }
