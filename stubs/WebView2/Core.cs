@@ -98,7 +98,7 @@ namespace Microsoft.Web.WebView2.Core {
 
         internal void Close() {
             Closing = true;
-            try { if (!Browser.HasExited) { Browser.Kill(); Browser.WaitForExit(5000); } } catch (InvalidOperationException) { }
+            try { if (!Browser.HasExited) { Browser.Kill(); Browser.WaitForExit(5000); } } catch (InvalidOperationException) { } catch (System.ComponentModel.Win32Exception) { }
         }
     }
 
@@ -252,6 +252,7 @@ namespace Microsoft.Web.WebView2.Core {
 
         /// <summary>A page's post: each additional object becomes a CoreWebView2File when it is a File.</summary>
         async void Message(Dictionary<string, object> p) {
+            CoreWebView2WebMessageReceivedEventArgs args;
             try {
                 Dictionary<string, object> post = (Dictionary<string, object>)Json.DeserializeObject(Text(p, "payload"));
                 List<object> objects = new List<object>();
@@ -271,8 +272,12 @@ namespace Microsoft.Web.WebView2.Core {
                 string frame, source;
                 contexts.TryGetValue((int)p["executionContextId"], out frame);
                 frames.TryGetValue(frame ?? "", out source);
-                if (WebMessageReceived != null) WebMessageReceived(this, new CoreWebView2WebMessageReceivedEventArgs { Source = source, WebMessageAsJson = Text(post, "json"), AdditionalObjects = objects });
-            } catch (InvalidOperationException) { }
+                args = new CoreWebView2WebMessageReceivedEventArgs { Source = source, WebMessageAsJson = Text(post, "json"), AdditionalObjects = objects };
+            } catch (Exception) {
+                // A post that the bridge did not make, or a page that went away meanwhile, is dropped.
+                return;
+            }
+            if (WebMessageReceived != null) WebMessageReceived(this, args);
         }
 
         public void Navigate(string uri) { Fire("Page.navigate", new { url = uri }); }
