@@ -31,10 +31,7 @@ public class ConPtyHostTests {
             Assert.True(process.WaitForExit(20000));
             Assert.Equal((bool)lines[lines.Count - 1]["ok"] ? 0 : 1, process.ExitCode);
         }
-        using (Process pgrep = Process.Start(new ProcessStartInfo("pgrep", "-f \"" + tool + "\"") { UseShellExecute = false })) {
-            pgrep.WaitForExit();
-            Assert.Equal(1, pgrep.ExitCode);
-        }
+        Assert.Equal("", Programs.Command("pgrep", "-af \"" + tool + "\""));
         return lines;
     }
 
@@ -48,7 +45,7 @@ public class ConPtyHostTests {
     static string WriteTool(string script) {
         string path = Path.Combine(Path.GetTempPath(), "tool-" + Guid.NewGuid().ToString("N") + ".exe");
         File.WriteAllText(path, "#!/bin/sh\n" + script + "\n");
-        Process.Start("chmod", "+x " + path).WaitForExit();
+        Programs.Command("chmod", "+x " + path);
         return path;
     }
 
