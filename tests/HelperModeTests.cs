@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Text;
-using System.Threading;
 using Xunit;
 
 public class HelperModeTests {
@@ -22,8 +21,7 @@ public class HelperModeTests {
         using (Process process = Programs.Start(Programs.Window, "--confirm-close")) {
             process.StandardInput.Write("{\"title\":\"T\",\"message\":\"M\",\"detail\":\"D\"}");
             process.StandardInput.Close();
-            Programs.Command("xdotool", "search --sync --name ^T$");
-            Thread.Sleep(1000);
+            Programs.WaitForWindow("T");
             Programs.Command("xdotool", "key " + keys);
             Assert.Equal(expected, process.StandardOutput.ReadToEnd());
             Assert.True(process.WaitForExit(10000));

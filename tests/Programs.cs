@@ -5,6 +5,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -50,5 +51,14 @@ internal static class Programs {
             process.WaitForExit();
             return output;
         }
+    }
+
+    /// <summary>Waits up to 20 s for a visible window with this title, then a second for it to settle.</summary>
+    public static void WaitForWindow(string title) {
+        for (int tries = 0; Command("xdotool", "search --onlyvisible --name ^" + title + "$").Length == 0; tries++) {
+            Assert.True(tries < 100, "no window " + title);
+            Thread.Sleep(200);
+        }
+        Thread.Sleep(1000);
     }
 }

@@ -22,10 +22,10 @@ public class WindowTests {
         return (string)window.Evaluate(call + ".then(() => 'no error', error => error.message)");
     }
 
-    /// <summary>Evaluates a call that opens a dialog, answers it with xdotool under the mouse, and returns the value.</summary>
-    static object Answer(AppWindow window, string call, params string[] commands) {
+    /// <summary>Evaluates a call that opens the dialog with this title, answers it with xdotool under the mouse, and returns the value.</summary>
+    static object Answer(AppWindow window, string title, string call, params string[] commands) {
         Task<object> answer = Task.Run(() => window.Evaluate(call));
-        Thread.Sleep(3000);
+        Programs.WaitForWindow(title);
         Programs.Command("xdotool", "mousemove 640 512");
         foreach (string command in commands) Programs.Command("xdotool", command);
         Assert.True(answer.Wait(20000), "the dialog did not close");
@@ -126,12 +126,12 @@ public class WindowTests {
     [Fact]
     public void DialogsAnswerCanceledOrThePath() {
         using (AppWindow window = new AppWindow()) {
-            var canceled = (Dictionary<string, object>)Answer(window, Native("saveDialog", "{title: 'Save', defaultPath: '/tmp/new.ipa'}"), "key Escape");
+            var canceled = (Dictionary<string, object>)Answer(window, "Save", Native("saveDialog", "{title: 'Save', defaultPath: '/tmp/new.ipa'}"), "key Escape");
             Assert.Equal(true, canceled["canceled"]);
             Assert.Equal("", canceled["filePath"]);
             string chosen = Path.Combine(window.Data, "chosen.ipa");
             File.WriteAllText(chosen, "ipa");
-            var opened = (Dictionary<string, object>)Answer(window, Native("openDialog", "{title: 'Open', properties: ['openFile', 'multiSelections'], filters: [{name: 'IPA', extensions: ['ipa']}]}"), "type --delay 50 " + chosen, "key Return");
+            var opened = (Dictionary<string, object>)Answer(window, "Open", Native("openDialog", "{title: 'Open', properties: ['openFile', 'multiSelections'], filters: [{name: 'IPA', extensions: ['ipa']}]}"), "type --delay 50 " + chosen, "key Return");
             Assert.Equal(false, opened["canceled"]);
             Assert.Equal(new object[] { chosen }, (object[])opened["filePaths"]);
         }
