@@ -24,7 +24,7 @@
 
 enum { PIPE = 1, CONSOLE, PROCESS, THREAD, JOB };
 typedef struct { int kind, fd; } Pipe;
-typedef struct { int kind, master, slave, input, output, closing; pthread_t reader, writer; } Console;
+typedef struct { int kind, master, slave, input, output; volatile int closing; pthread_t reader, writer; } Console;
 typedef struct { pid_t pid; int ended, status, killed; uint32_t code; } Child;
 typedef struct { int kind; Child *child; } Process;
 typedef struct { int kind, resume; } Thread;
