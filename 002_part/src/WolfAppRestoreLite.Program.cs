@@ -56,26 +56,26 @@ internal static class Program
         // CopyTo leaves the position at the end, so it is rewound before decoding.
         // Only the first frame is used.
         output.Position = 0;
-        var frame = System.Windows.Media.Imaging.BitmapDecoder.Create(
+        var frame = BitmapDecoder.Create(
             output,
-            System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
-            System.Windows.Media.Imaging.BitmapCacheOption.None).Frames[0];
+            BitmapCreateOptions.PreservePixelFormat,
+            BitmapCacheOption.None).Frames[0];
         var maxSide = Math.Max(frame.PixelWidth, frame.PixelHeight);
         // Rejects empty images and those over 64,000,000 pixels. The product is taken
         // as long so it cannot overflow int, so 8001 x 8000 = 64,008,000 fails.
         if (maxSide <= 0 || (long)frame.PixelWidth * frame.PixelHeight > 64000000L) return null;
-        System.Windows.Media.Imaging.BitmapSource source = frame;
+        BitmapSource source = frame;
         // Scales uniformly so the longer side becomes 1920, so 3840 x 2160 gives scale
         // 0.5 and 1920 x 1080. Smaller images are only re-encoded as PNG.
         if (maxSide > 1920)
         {
             var scale = 1920.0 / maxSide;
-            source = new System.Windows.Media.Imaging.TransformedBitmap(
+            source = new TransformedBitmap(
                 frame,
                 new System.Windows.Media.ScaleTransform(scale, scale));
         }
-        var encoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
-        encoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(source));
+        var encoder = new PngBitmapEncoder();
+        encoder.Frames.Add(BitmapFrame.Create(source));
         using (var normalized = new MemoryStream())
         {
             encoder.Save(normalized);
