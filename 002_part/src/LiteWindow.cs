@@ -269,29 +269,29 @@ internal class LiteWindow : Form {
     /// Async void and not awaited by the read loop, so several native calls can be in flight and
     /// their replies may return out of order.
     /// </summary>
-    private async void HandleHostMessage(Dictionary<string, object> m) {
+    private async void HandleHostMessage(Dictionary<string, object> message) {
         try {
-            string type = Program.TextValue(m, "type");
+            string type = Program.TextValue(message, "type");
             // Exit code is read from the "code" field.
-            if (type == "exit") Finish(Convert.ToInt32(m["code"]));
-            else if (type == "alert") MessageBox.Show(this, Program.TextValue(m, "message"), Program.TextValue(m, "title"));
+            if (type == "exit") Finish(Convert.ToInt32(message["code"]));
+            else if (type == "alert") MessageBox.Show(this, Program.TextValue(message, "message"), Program.TextValue(message, "title"));
             else if (type == "window") {
-                switch (Program.TextValue(m, "action")) {
+                switch (Program.TextValue(message, "action")) {
                     case "show": Show(); if (WindowState == FormWindowState.Minimized) WindowState = FormWindowState.Normal; Activate(); break;
                     case "hide": Hide(); break;
-                    case "color": SetWindowColor(Program.TextValue(m, "color")); break;
+                    case "color": SetWindowColor(Program.TextValue(message, "color")); break;
                     // Sizes from the child are device-independent and are scaled by Pixels.
-                    case "size": ClientSize = Pixels((int)m["width"], (int)m["height"]); break;
-                    case "minimum": MinimumSize = Pixels((int)m["width"], (int)m["height"]); break;
+                    case "size": ClientSize = Pixels((int)message["width"], (int)message["height"]); break;
+                    case "minimum": MinimumSize = Pixels((int)message["width"], (int)message["height"]); break;
                 }
             } else if (type == "native") {
-                object value = await Native(Program.TextValue(m, "method"), (Dictionary<string, object>)m["args"]);
+                object value = await Native(Program.TextValue(message, "method"), (Dictionary<string, object>)message["args"]);
                 // The reply carries the same id as the request.
-                Send(new { type = "reply", id = m["id"], value = value });
+                Send(new { type = "reply", id = message["id"], value = value });
             }
         } catch (Exception error) {
             // Errors are returned to a request that has an id; without one they end the program.
-            if (m.ContainsKey("id")) Send(new { type = "reply", id = m["id"], error = error.Message });
+            if (message.ContainsKey("id")) Send(new { type = "reply", id = message["id"], error = error.Message });
             else Fail(error.Message);
         }
     }
@@ -311,22 +311,22 @@ internal class LiteWindow : Form {
         return new Size((int)Math.Round(width * dpiScale), (int)Math.Round(height * dpiScale));
     }
 
-    private async Task<object> Native(string method, Dictionary<string, object> a) {
+    private async Task<object> Native(string method, Dictionary<string, object> arguments) {
         if (method == "navigate") {
             var done = new TaskCompletionSource<bool>();
             EventHandler<CoreWebView2NavigationCompletedEventArgs> completed = (s, e) => done.TrySetResult(e.IsSuccess);
-            Uri url = new Uri(Program.TextValue(a, "url"));
+            Uri url = new Uri(Program.TextValue(arguments, "url"));
             if (appUri != null || url.Scheme != "http" || url.Host != "127.0.0.1" || url.IsDefaultPort ||
                 url.AbsolutePath != "/" || url.Query.Length != 0 || url.UserInfo.Length != 0)
                 throw new InvalidOperationException("Недопустимый адрес окна.");
             appUri = url;
-            object[] min = Program.Items(a, "min");
+            object[] min = Program.Items(arguments, "min");
             MinimumSize = Pixels((int)min[0], (int)min[1]);
-            Size = Pixels((int)a["width"], (int)a["height"]);
+            Size = Pixels((int)arguments["width"], (int)arguments["height"]);
             if (!check) CenterToScreen();
-            SetWindowColor(Program.TextValue(a, "background"));
+            SetWindowColor(Program.TextValue(arguments, "background"));
             // Registered before navigating so the script runs in the first document.
-            await core.AddScriptToExecuteOnDocumentCreatedAsync(Program.TextValue(a, "script"));
+            await core.AddScriptToExecuteOnDocumentCreatedAsync(Program.TextValue(arguments, "script"));
             // The handler is attached before Navigate and removed in finally; a failed navigation
             // throws.
             core.NavigationCompleted += completed;
@@ -336,7 +336,7 @@ internal class LiteWindow : Form {
         }
         if (method == "evaluate") {
             if (!Trusted(core.Source)) throw new InvalidOperationException();
-            string code = Program.TextValue(a, "script");
+            string code = Program.TextValue(arguments, "script");
             // awaitPromise and returnByValue make promise results come back as plain JSON values.
             string raw = await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", Program.Json.Serialize(new { expression = code, awaitPromise = true, returnByValue = true }));
             Dictionary<string, object> answer = Program.Json.Deserialize<Dictionary<string, object>>(raw);
@@ -349,14 +349,14 @@ internal class LiteWindow : Form {
         // Returns a PNG capture of the visible page as Base64.
         if (method == "capture") { using (MemoryStream image = new MemoryStream()) { await core.CapturePreviewAsync(CoreWebView2CapturePreviewImageFormat.Png, image); return Convert.ToBase64String(image.ToArray()); } }
         if (method == "external") {
-            Uri url = new Uri(Program.TextValue(a, "url"));
+            Uri url = new Uri(Program.TextValue(arguments, "url"));
             // Only https addresses are opened, through the default handler.
             if (url.Scheme != "https") throw new InvalidOperationException();
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(url.AbsoluteUri) { UseShellExecute = true });
             return null;
         }
         if (method == "openPath") {
-            string target = Program.TextValue(a, "file");
+            string target = Program.TextValue(arguments, "file");
             // Folders are accepted as given; files must exist and have a rooted path.
             if (!Directory.Exists(target) && (!File.Exists(target) || !Path.IsPathRooted(target))) throw new IOException("Файл или папка недоступны.");
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(target) { UseShellExecute = true });
@@ -364,8 +364,8 @@ internal class LiteWindow : Form {
         }
         // Sends to the recycle bin; if the user cancels, an exception is thrown and becomes an
         // error reply.
-        if (method == "trash") { FileSystem.DeleteFile(Program.TextValue(a, "file"), UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin, UICancelOption.ThrowException); return null; }
-        if (method == "openDialog" || method == "saveDialog") return ChooseFile(method, a);
+        if (method == "trash") { FileSystem.DeleteFile(Program.TextValue(arguments, "file"), UIOption.OnlyErrorDialogs, RecycleOption.SendToRecycleBin, UICancelOption.ThrowException); return null; }
+        if (method == "openDialog" || method == "saveDialog") return ChooseFile(method, arguments);
         throw new InvalidOperationException("Операция окна не поддерживается.");
     }
 
@@ -373,9 +373,9 @@ internal class LiteWindow : Form {
     /// Returns canceled with filePaths, or canceled with filePath for a save; "openDirectory" takes
     /// priority over both file modes.
     /// </summary>
-    private object ChooseFile(string method, Dictionary<string, object> a) {
-        object[] properties = Program.Items(a, "properties");
-        string title = Program.TextValue(a, "title");
+    private object ChooseFile(string method, Dictionary<string, object> arguments) {
+        object[] properties = Program.Items(arguments, "properties");
+        string title = Program.TextValue(arguments, "title");
         if (properties.Contains("openDirectory")) {
             using (FolderBrowserDialog dialog = new FolderBrowserDialog {
                 Description = title,
@@ -392,13 +392,13 @@ internal class LiteWindow : Form {
             }) {
             dialog.Title = title;
             dialog.RestoreDirectory = true;
-            if (a.ContainsKey("filters")) {
+            if (arguments.ContainsKey("filters")) {
                 // Each row becomes name|patterns, e.g. name "IPA" with extensions ["ipa"] gives
                 // "IPA|*.ipa", and rows are joined with |.
-                dialog.Filter = string.Join("|", Program.Items(a, "filters").Cast<Dictionary<string, object>>().Select(row =>
+                dialog.Filter = string.Join("|", Program.Items(arguments, "filters").Cast<Dictionary<string, object>>().Select(row =>
                     Program.TextValue(row, "name") + "|" + string.Join(";", Program.Items(row, "extensions").Select(ext => "*." + ext))));
             }
-            string path = Program.TextValue(a, "defaultPath");
+            string path = Program.TextValue(arguments, "defaultPath");
             // The default path is split into the file name and its starting folder.
             if (!string.IsNullOrEmpty(path)) { dialog.FileName = Path.GetFileName(path); dialog.InitialDirectory = Path.GetDirectoryName(path); }
             bool opened = dialog.ShowDialog(this) == DialogResult.OK;
