@@ -387,7 +387,7 @@ internal class LiteWindow : Form {
         }
         using (FileDialog dialog = method == "saveDialog" ?
             (FileDialog)new SaveFileDialog { OverwritePrompt = true } :
-            (FileDialog)new OpenFileDialog {
+            new OpenFileDialog {
                 Multiselect = properties.Contains("multiSelections"), CheckFileExists = true
             }) {
             dialog.Title = title;
@@ -402,8 +402,8 @@ internal class LiteWindow : Form {
             // The default path is split into the file name and its starting folder.
             if (!string.IsNullOrEmpty(path)) { dialog.FileName = Path.GetFileName(path); dialog.InitialDirectory = Path.GetDirectoryName(path); }
             bool opened = dialog.ShowDialog(this) == DialogResult.OK;
-            if (method == "saveDialog") return new { canceled = !opened, filePath = opened ? ((SaveFileDialog)dialog).FileName : "" };
-            return new { canceled = !opened, filePaths = opened ? ((OpenFileDialog)dialog).FileNames : new string[0] };
+            if (method == "saveDialog") return new { canceled = !opened, filePath = opened ? dialog.FileName : "" };
+            return new { canceled = !opened, filePaths = opened ? dialog.FileNames : new string[0] };
         }
     }
 }
